@@ -41,3 +41,17 @@ public struct Cell
         return Bg;
     }
 }
+
+/// <summary>
+/// Rendering attributes of a <see cref="Cell"/>.
+/// </summary>
+[Flags]
+public enum CellFlags : byte
+{
+    None = 0,
+    Blink = 1,
+    Underline = 2,
+
+    /// <summary>The background came from the 16-colour palette, so <see cref="Cell.BgIndex"/> holds its slot.</summary>
+    BgIsPalette = 4,
+}
