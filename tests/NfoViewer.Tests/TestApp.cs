@@ -40,6 +40,28 @@ public static class TestApp
         return path;
     }
 
+    /// <summary>Bytes of text whose characters are all below 256, such as escape codes and CP437.</summary>
+    public static byte[] Bytes(string text) => System.Text.Encoding.Latin1.GetBytes(text);
+
+    /// <summary>
+    /// The art followed by a SAUCE record ("Skyline" by Vile of Blocktronics, 1996-07-04, font
+    /// "IBM VGA"), and a one-line comment block before it when <paramref name="comment"/> is set.
+    /// </summary>
+    public static byte[] WithSauce(
+        string art, byte dataType, byte fileType, ushort width, byte flags, uint fileSize = 0, bool comment = false)
+    {
+        var record = Bytes("SAUCE00Skyline".PadRight(42) + "Vile".PadRight(20) + "Blocktronics".PadRight(20) + "19960704");
+        Array.Resize(ref record, 128);
+        BitConverter.GetBytes(fileSize).CopyTo(record, 90);
+        record[94] = dataType;
+        record[95] = fileType;
+        BitConverter.GetBytes(width).CopyTo(record, 96);
+        record[104] = (byte)(comment ? 1 : 0);
+        record[105] = flags;
+        Bytes("IBM VGA").CopyTo(record, 106);
+        return [.. Bytes(art), .. comment ? Bytes("COMNT" + new string('c', 64)) : [], .. record];
+    }
+
     /// <summary>Makes the window as App does, hands it the file and shows it.</summary>
     public static MainWindow Start(string? path = null)
     {
@@ -73,8 +95,8 @@ public static class TestApp
         using var frame = window.CaptureRenderedFrame()!;
         using var buffer = frame.Lock();
         var offset = (int)at.Y * buffer.RowBytes + (int)at.X * 4;
-        var bgra = new byte[4];
-        System.Runtime.InteropServices.Marshal.Copy(buffer.Address + offset, bgra, 0, 4);
-        return Color.FromRgb(bgra[2], bgra[1], bgra[0]);
+        var rgba = new byte[4];
+        System.Runtime.InteropServices.Marshal.Copy(buffer.Address + offset, rgba, 0, 4);
+        return Color.FromRgb(rgba[0], rgba[1], rgba[2]);
     }
 }
