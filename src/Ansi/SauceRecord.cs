@@ -102,10 +102,10 @@ public sealed class SauceRecord
         return new()
         {
             MetadataOffset = hasComments ? commentStart : start,
-            Title = Text(record.Slice(7, 35)).TrimEnd(' ', '\0'),
-            Author = Text(record.Slice(42, 20)).TrimEnd(' ', '\0'),
-            Group = Text(record.Slice(62, 20)).TrimEnd(' ', '\0'),
-            Date = Text(record.Slice(82, 8)).TrimEnd(' ', '\0'),
+            Title = Field(record.Slice(7, 35)),
+            Author = Field(record.Slice(42, 20)),
+            Group = Field(record.Slice(62, 20)),
+            Date = Field(record.Slice(82, 8)),
             FileSize = BinaryPrimitives.ReadUInt32LittleEndian(record.Slice(90)),
             DataType = record[94],
             FileType = record[95],
@@ -114,6 +114,9 @@ public sealed class SauceRecord
             FontName = nul == 0 ? null : nul > 0 ? fontName[..nul] : fontName,
         };
     }
+
+    /// <summary>A text field without its space or NUL padding.</summary>
+    private static string Field(ReadOnlySpan<byte> field) => Text(field).TrimEnd(' ', '\0');
 
     private static string Text(ReadOnlySpan<byte> field) =>
         new(field.ToArray().Select(b => (char)Cp437.ToUnicode(b)).ToArray());

@@ -68,7 +68,8 @@ public class AnsiDocumentTests
         Assert.Equal(40, document.Columns);
         Assert.Equal(new string('x', 40), Row(document, 0));
         Assert.Equal("xxxxx   Tok☺░█■", Row(document, 1));
-        Assert.Equal((0, 0xA0), (Parse("\0\xFF").Screen[0][0].Ch, Parse("\0\xFF").Screen[0][1].Ch));
+        var edges = Parse("\0\xFF").Screen[0];
+        Assert.Equal((0, 0xA0), (edges[0].Ch, edges[1].Ch));
     }
 
     [Fact]
