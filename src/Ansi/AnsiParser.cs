@@ -69,7 +69,8 @@ public sealed class AnsiParser
                 case State.AnsiMusic:
                     if (b is 0x0E or 0x1B)
                     {
-                        _state = State.Ground;
+                        // An escape that ends the music also starts the next sequence.
+                        _state = b == 0x1B ? State.Escape : State.Ground;
                     }
                     break;
             }

@@ -273,6 +273,8 @@ public sealed class AnsiCanvas : Control, ILogicalScrollable
             // already cached.
             BuildVisibleTiles();
             InvalidateVisual();
+            // Keeps a hosting ScrollViewer's scroll bars and stored offset in step with key scrolling.
+            RaiseScrollInvalidated(EventArgs.Empty);
         }
     }
 

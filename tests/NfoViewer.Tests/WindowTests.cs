@@ -184,6 +184,7 @@ public class WindowTests
         Assert.Equal(16, canvas.Offset.Y);
         window.Press(Key.PageDown);
         Assert.Equal(canvas.Viewport.Height, canvas.Offset.Y);
+        Assert.Equal(canvas.Offset, window.Find<ScrollViewer>("Scroller").Offset);
         window.Press(Key.End);
         Assert.Equal(bottom, canvas.Offset.Y);
         window.Press(Key.Down);
