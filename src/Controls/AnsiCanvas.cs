@@ -500,7 +500,7 @@ public sealed class AnsiCanvas : Control, ILogicalScrollable
 
         // With ice colours on this is always true, so the blink phase drops out of the key;
         // BuildVisibleTiles computes it the same way so that both produce matching keys.
-        var ice = IceColors || BlinkPhaseOn;
+        var blinkOn = IceColors || BlinkPhaseOn;
         var missing = false;
         // Sharp edges: tiles are stretched without interpolation and drawn with aliased geometry.
         using var appearance = context.PushRenderOptions(new RenderOptions
@@ -512,7 +512,7 @@ public sealed class AnsiCanvas : Control, ILogicalScrollable
         {
             // Missing tiles are skipped here rather than rasterised, which leaves matte in their
             // place for one frame.
-            if (!_tiles.TryGetValue(TileKey(doc, tile, ice), out var bitmap))
+            if (!_tiles.TryGetValue(TileKey(doc, tile, blinkOn), out var bitmap))
             {
                 missing = true;
                 continue;
@@ -585,14 +585,14 @@ public sealed class AnsiCanvas : Control, ILogicalScrollable
         int total = TileCount(doc);
         var firstTile = Math.Max(0, (int)Math.Floor(-origin.Y / tileHeight));
         var lastTile = Math.Min(total - 1, (int)Math.Floor((-origin.Y + _viewport.Height) / tileHeight));
-        bool ice = IceColors || BlinkPhaseOn;
+        bool blinkOn = IceColors || BlinkPhaseOn;
         bool built = false;
         for (var tile = firstTile; tile <= lastTile; tile++)
         {
-            long key = TileKey(doc, tile, ice);
+            long key = TileKey(doc, tile, blinkOn);
             if (!_tiles.ContainsKey(key))
             {
-                _tiles[key] = RasteriseTile(doc, tile, ice);
+                _tiles[key] = RasteriseTile(doc, tile, blinkOn);
                 built = true;
             }
         }
