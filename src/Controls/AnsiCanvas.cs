@@ -358,8 +358,8 @@ public sealed class AnsiCanvas : Control, ILogicalScrollable
         var origin = ContentOrigin();
 
         // Remember the unscaled content position under the anchor before the zoom changes.
-        double pointXInCells = ScaleX > 0 ? (point.X - origin.X) / ScaleX : 0;
-        double pointYInCells = ScaleY > 0 ? (point.Y - origin.Y) / ScaleY : 0;
+        double contentX = ScaleX > 0 ? (point.X - origin.X) / ScaleX : 0;
+        double contentY = ScaleY > 0 ? (point.Y - origin.Y) / ScaleY : 0;
 
         // Setting Zoom goes through CoerceZoom, so the offset below is computed from the clamped
         // value read back from Zoom.
@@ -372,7 +372,7 @@ public sealed class AnsiCanvas : Control, ILogicalScrollable
         // gives content position 150, so the new offset is 150 × 2 − 100 = 200 and the same
         // content point stays under the pointer. The Offset setter then clamps the result to the
         // new content size.
-        Offset = new Vector(pointXInCells * Zoom - point.X, pointYInCells * Zoom * aspectY - point.Y);
+        Offset = new Vector(contentX * Zoom - point.X, contentY * Zoom * aspectY - point.Y);
 
         // Layout is invalidated so that ArrangeOverride refreshes the stored extent, and the
         // ScrollViewer then picks up the new offset.
