@@ -656,8 +656,8 @@ public sealed class AnsiCanvas : Control, ILogicalScrollable
         // The low bit is 1 only for the hidden blink phase of a document that has blinking cells
         // with ice colours off; in every other case both phases render identically and share one
         // bitmap. For example, tile 3 gives key 6, or 7 in the hidden phase.
-        int phaseVariants = IceColors || !doc.HasBlinkingCells || blinkOn ? 0 : 1;
-        return ((long)tile << 1) | (uint)phaseVariants;
+        int phaseBit = IceColors || !doc.HasBlinkingCells || blinkOn ? 0 : 1;
+        return ((long)tile << 1) | (uint)phaseBit;
     }
 
     /// <summary>
