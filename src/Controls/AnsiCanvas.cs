@@ -582,9 +582,8 @@ public sealed class AnsiCanvas : Control, ILogicalScrollable
         EnsureTileGeometry();
         var origin = ContentOrigin();
         var tileHeight = _tileRows * NativeCellHeight * ScaleY;
-        int total = TileCount(doc);
         var firstTile = Math.Max(0, (int)Math.Floor(-origin.Y / tileHeight));
-        var lastTile = Math.Min(total - 1, (int)Math.Floor((-origin.Y + _viewport.Height) / tileHeight));
+        var lastTile = Math.Min(TileCount(doc) - 1, (int)Math.Floor((-origin.Y + _viewport.Height) / tileHeight));
         bool blinkOn = IceColors || BlinkPhaseOn;
         bool built = false;
         for (var tile = firstTile; tile <= lastTile; tile++)

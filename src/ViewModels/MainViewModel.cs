@@ -65,7 +65,7 @@ public partial class MainViewModel : ViewModelBase
             if (!string.IsNullOrWhiteSpace(sauce.Group)) parts.Add($"of {sauce.Group}");
             if (!string.IsNullOrWhiteSpace(sauce.Date)) parts.Add(sauce.Date);
             parts.Add(sauce.DataTypeName);
-            if (!string.IsNullOrWhiteSpace(sauce.FontName)) parts.Add(sauce.FontName!);
+            if (!string.IsNullOrWhiteSpace(sauce.FontName)) parts.Add(sauce.FontName);
             return string.Join("   ·   ", parts);
         }
     }
