@@ -179,7 +179,7 @@ public sealed class AnsiParser
         var flags = CellFlags.None;
         if (_blink) flags |= CellFlags.Blink;
         if (_underline) flags |= CellFlags.Underline;
-        if (bgIndex is >= 0 and < MaxParams) flags |= CellFlags.BgIsPalette;
+        if (bgIndex >= 0 && bgIndex < VgaPalette.Ansi16.Length) flags |= CellFlags.BgIsPalette;
 
         return new()
         {
@@ -187,7 +187,7 @@ public sealed class AnsiParser
             Fg = fg,
             Bg = bg,
             Flags = flags,
-            BgIndex = bgIndex is >= 0 and < MaxParams ? (byte)bgIndex : (byte)0,
+            BgIndex = bgIndex >= 0 && bgIndex < VgaPalette.Ansi16.Length ? (byte)bgIndex : (byte)0,
         };
     }
 
